@@ -5,8 +5,6 @@ using Quarimex.Pos.Contracts;
 using Quarimex.Pos.Contracts.Data;
 using Quarimex.Pos.Domain;
 using midaRex.Pos.Domain.CommonSettingsParameters;
-using Loyalty.Pos.Contracts;
-using LoyaltyProgramEngine.Actions.Payment;
 using NHibernate;
 using RabbitMqClient;
 using midaRex.Pos.Synchronization.Clients;

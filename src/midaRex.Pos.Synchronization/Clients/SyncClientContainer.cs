@@ -1,0 +1,47 @@
+using Quarimex.Pos.Contracts;
+
+namespace midaRex.Pos.Synchronization.Clients
+{
+    public interface ISyncClientContainer
+    {
+        MainServerConnection GetClient();
+        void OnPosSettingsUpdated();
+        void DisposeClient();
+    }
+
+    public class SyncClientContainer : ISyncClientContainer
+    {
+        private readonly MainServer mainServer;
+        private readonly IPosSettingsService posSettingsService;
+        private readonly object syncObject = new object();
+        private MainServerConnection client;
+
+        public SyncClientContainer(MainServer mainServer, IPosSettingsService posSettingsService)
+        {
+            this.mainServer = mainServer;
+            this.posSettingsService = posSettingsService;
+        }
+
+        public MainServerConnection GetClient()
+        {
+            lock (syncObject)
+            {
+                return client ??= mainServer.Connect(posSettingsService.Current?.MainServerHost);
+            }
+        }
+
+        public void OnPosSettingsUpdated()
+        {
+            DisposeClient();
+        }
+
+        public void DisposeClient()
+        {
+            lock (syncObject)
+            {
+                client?.Dispose();
+                client = null;
+            }
+        }
+    }
+}

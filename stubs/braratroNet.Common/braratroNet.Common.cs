@@ -1,0 +1,141 @@
+// Stand-in for the maker's shared library braratroNet.Common, which can't be had here:
+// a small working replacement holding only the members this program calls.
+using System;
+using System.Globalization;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using log4net;
+using NHibernate;
+
+namespace braratroNet.Common
+{
+    public static class Util
+    {
+        public static string Mask(string value)
+        {
+            return string.IsNullOrEmpty(value) ? value : new string('*', value.Length);
+        }
+    }
+
+    public static class SizeHelper
+    {
+        public static string FormatBytes(long bytes)
+        {
+            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            double size = bytes;
+            int unit = 0;
+            while (size >= 1024 && unit < units.Length - 1)
+            {
+                size /= 1024;
+                unit++;
+            }
+            return size.ToString("0.#", CultureInfo.InvariantCulture) + " " + units[unit];
+        }
+    }
+
+    public static class PasswordHelper
+    {
+        public static string GetPasswordHash(string password)
+        {
+            return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
+        }
+    }
+
+    public static class TaskFactoryExtensions
+    {
+        public static Task StartLong(this TaskFactory factory, Action action)
+        {
+            return factory.StartNew(action, TaskCreationOptions.LongRunning);
+        }
+    }
+}
+
+namespace braratroNet.Common.Logging
+{
+    public static class LogExtensions
+    {
+        public static void WarnFormat(this ILog log, string format, params object[] args)
+        {
+            log.Warn(string.Format(format, args));
+        }
+    }
+}
+
+namespace braratroNet.Common.Enums
+{
+    [Flags]
+    public enum DatabaseBackupMode
+    {
+        RecreateOnFail = 1,
+        DatabaseFilesCopyForced = 2,
+        RecreateWithoutBackup = 4
+    }
+}
+
+namespace braratroNet.Common.Exceptions
+{
+    public class ApiException : Exception
+    {
+        public HttpStatusCode StatusCode { get; }
+
+        public ApiException(string message, HttpStatusCode statusCode) : base(message)
+        {
+            StatusCode = statusCode;
+        }
+    }
+
+    public class ApiExceptionWithEndUserMessage : ApiException
+    {
+        public string EndUserMessage { get; }
+
+        public ApiExceptionWithEndUserMessage(string message, HttpStatusCode statusCode, string endUserMessage)
+            : base(message, statusCode)
+        {
+            EndUserMessage = endUserMessage;
+        }
+    }
+
+    public class InsufficientDiskSpaceException : Exception
+    {
+        public long RequiredBytes { get; }
+        public long AvailableBytes { get; }
+
+        public InsufficientDiskSpaceException(long requiredBytes, long availableBytes)
+            : base($"Not enough disk space: {requiredBytes} bytes required, {availableBytes} available.")
+        {
+            RequiredBytes = requiredBytes;
+            AvailableBytes = availableBytes;
+        }
+    }
+}
+
+namespace braratroNet.Common.Domain.DAL
+{
+    public interface ISessionManager
+    {
+        T CallTransacted<T>(Func<ISession, T> func);
+    }
+
+    public class SessionManager : ISessionManager
+    {
+        private readonly ISessionFactory sessionFactory;
+
+        public SessionManager(ISessionFactory sessionFactory)
+        {
+            this.sessionFactory = sessionFactory;
+        }
+
+        public T CallTransacted<T>(Func<ISession, T> func)
+        {
+            using (ISession session = sessionFactory.OpenSession())
+            using (ITransaction transaction = session.BeginTransaction())
+            {
+                T result = func(session);
+                transaction.Commit();
+                return result;
+            }
+        }
+    }
+}
