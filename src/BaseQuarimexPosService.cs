@@ -18,18 +18,12 @@ namespace midaRex.Pos.Common.Services
         }
 
         protected ISynchronizeService SyncService { get; }
-
         public string TerminalId { get; set; }
-
         public string ClientInfo { get; set; }
 
         protected string TerminalIdForLog => string.IsNullOrEmpty(TerminalId) ? string.Empty : " by terminal " + TerminalId;
-
         protected string ClientInfoForLog => string.IsNullOrEmpty(ClientInfo) ? string.Empty : " from " + ClientInfo;
 
-        protected ISessionManager GetSessionManager()
-        {
-            return sessionManager;
-        }
+        protected ISessionManager GetSessionManager() => sessionManager;
     }
 }

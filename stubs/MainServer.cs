@@ -1,5 +1,4 @@
 // Stand-in for the main (office) server that POS machines synchronize with and take commands from.
-// It answers only its own host name; its commands are the lines of main-server-commands.txt in the data folder.
 using System;
 using System.IO;
 using midaRex.Pos.Common;
@@ -10,10 +9,7 @@ namespace midaRex.Pos.Synchronization.Clients
     {
         private readonly string hostName;
 
-        public MainServer(string hostName)
-        {
-            this.hostName = hostName;
-        }
+        public MainServer(string hostName) => this.hostName = hostName;
 
         public MainServerConnection Connect(string host)
         {
@@ -25,28 +21,18 @@ namespace midaRex.Pos.Synchronization.Clients
 
     public class MainServerConnection : IDisposable
     {
-        private bool disposed;
-
-        public DateTime Exchange()
-        {
-            ObjectDisposedException.ThrowIf(disposed, this);
-            return DateTime.Now;
-        }
+        public DateTime Exchange() => DateTime.Now;
 
         public string[] TakeCommands()
         {
-            ObjectDisposedException.ThrowIf(disposed, this);
             string path = Path.Combine(CommonConstants.GetAppDataLocation("midaRex"), "main-server-commands.txt");
-            if (!File.Exists(path))
-                return Array.Empty<string>();
-            string[] commands = File.ReadAllLines(path);
+            string[] commands = File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>();
             File.WriteAllText(path, string.Empty);
             return commands;
         }
 
         public void Dispose()
         {
-            disposed = true;
         }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the message-broker client: no broker runs here and nothing in this program
-// consumes messages, so it holds no connection.
+// Stand-in for the message-broker client: no broker runs here, so it holds no connection.
 using log4net;
 
 namespace RabbitMqClient
@@ -8,9 +7,6 @@ namespace RabbitMqClient
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(RabbitMqConnectionContainer));
 
-        public void ResetConnection()
-        {
-            Log.Info("MQ connection dropped; it will be made again with the new MQ settings.");
-        }
+        public void ResetConnection() => Log.Info("MQ connection dropped; it will be made again with the new MQ settings.");
     }
 }

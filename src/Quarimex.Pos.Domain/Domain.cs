@@ -9,19 +9,18 @@ namespace Quarimex.Pos.Domain
 
     public class PosServerState
     {
-        public string BizDomainToSync { get; set; }
-        public int? BizPortToSync { get; set; }
-        public bool IsHttpSyncPermitted { get; set; }
-        public bool IsRabbitMqAvailable { get; set; }
-        public bool IsLastVersion { get; set; } = true;
-        public bool IsStandaloneMode { get; set; }
+        public string BizDomainToSync { get; }
+        public int? BizPortToSync { get; }
+        public bool IsHttpSyncPermitted { get; }
+        public bool IsRabbitMqAvailable { get; }
+        public bool IsLastVersion { get; } = true;
+        public bool IsStandaloneMode { get; }
         public SyncExchangeInfo SyncExchangeInfo { get; } = new SyncExchangeInfo();
     }
 
     [Flags]
     public enum UpdateSettingsStatus
     {
-        None = 0,
         UpdateSucceeded = 1,
         NewPosSettings = 2,
         ResetDatabase = 4,
@@ -36,24 +35,10 @@ namespace Quarimex.Pos.Domain
         }
     }
 
-    public class OfflineStatus
+    public record OfflineStatus(DateTime? LastExchangeDate, bool IsProblemProcessingRequest, bool IsPosSettingsAbsent)
     {
-        public bool IsOffline { get; }
-        public DateTime? LastExchangeDate { get; }
-        public bool IsOfflineNotSupported { get; }
-        public TimeSpan? NoExchangePeriod { get; }
-        public bool IsProblemProcessingRequest { get; }
-        public bool IsPosSettingsAbsent { get; }
-
-        public OfflineStatus(bool isOffline, DateTime? lastExchangeDate, bool isOfflineNotSupported, TimeSpan? noExchangePeriod,
-            bool isProblemProcessingRequest, bool isPosSettingsAbsent)
-        {
-            IsOffline = isOffline;
-            LastExchangeDate = lastExchangeDate;
-            IsOfflineNotSupported = isOfflineNotSupported;
-            NoExchangePeriod = noExchangePeriod;
-            IsProblemProcessingRequest = isProblemProcessingRequest;
-            IsPosSettingsAbsent = isPosSettingsAbsent;
-        }
+        public TimeSpan? NoExchangePeriod { get; } = DateTime.Now - LastExchangeDate;
+        public bool IsOffline => LastExchangeDate == null || NoExchangePeriod > TimeSpan.FromMinutes(5);
+        public bool IsOfflineNotSupported => LastExchangeDate == null;
     }
 }

@@ -6,8 +6,7 @@ namespace midaRex.Pos.Domain.CommonSettingsParameters
     public enum CounterPeriodsMask
     {
         None = 0,
-        Shift = 1,
-        Day = 2,
-        Month = 4
+        Day = 1,
+        Month = 2
     }
 }

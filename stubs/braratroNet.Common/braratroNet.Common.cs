@@ -1,5 +1,4 @@
-// Stand-in for the maker's shared library braratroNet.Common, which can't be had here:
-// a small working replacement holding only the members this program calls.
+// Stand-in for the maker's shared library braratroNet.Common: only the members this program calls.
 using System;
 using System.Globalization;
 using System.Net;
@@ -13,25 +12,15 @@ namespace braratroNet.Common
 {
     public static class Util
     {
-        public static string Mask(string value)
-        {
-            return string.IsNullOrEmpty(value) ? value : new string('*', value.Length);
-        }
+        public static string Mask(string value) => string.IsNullOrEmpty(value) ? value : new string('*', value.Length);
     }
 
     public static class SizeHelper
     {
         public static string FormatBytes(long bytes)
         {
-            string[] units = { "B", "KB", "MB", "GB", "TB" };
-            double size = bytes;
-            int unit = 0;
-            while (size >= 1024 && unit < units.Length - 1)
-            {
-                size /= 1024;
-                unit++;
-            }
-            return size.ToString("0.#", CultureInfo.InvariantCulture) + " " + units[unit];
+            int unit = bytes < 1024 ? 0 : Math.Min(4, (int)Math.Log(bytes, 1024));
+            return (bytes / Math.Pow(1024, unit)).ToString("0.#", CultureInfo.InvariantCulture) + " " + "B KB MB GB TB".Split(' ')[unit];
         }
     }
 
@@ -45,10 +34,7 @@ namespace braratroNet.Common
 
     public static class TaskFactoryExtensions
     {
-        public static Task StartLong(this TaskFactory factory, Action action)
-        {
-            return factory.StartNew(action, TaskCreationOptions.LongRunning);
-        }
+        public static Task StartLong(this TaskFactory factory, Action action) => factory.StartNew(action, TaskCreationOptions.LongRunning);
     }
 }
 
@@ -56,10 +42,7 @@ namespace braratroNet.Common.Logging
 {
     public static class LogExtensions
     {
-        public static void WarnFormat(this ILog log, string format, params object[] args)
-        {
-            log.Warn(string.Format(format, args));
-        }
+        public static void WarnFormat(this ILog log, string format, params object[] args) => log.Warn(string.Format(format, args));
     }
 }
 
@@ -80,10 +63,7 @@ namespace braratroNet.Common.Exceptions
     {
         public HttpStatusCode StatusCode { get; }
 
-        public ApiException(string message, HttpStatusCode statusCode) : base(message)
-        {
-            StatusCode = statusCode;
-        }
+        public ApiException(string message, HttpStatusCode statusCode) : base(message) => StatusCode = statusCode;
     }
 
     public class ApiExceptionWithEndUserMessage : ApiException
@@ -91,10 +71,7 @@ namespace braratroNet.Common.Exceptions
         public string EndUserMessage { get; }
 
         public ApiExceptionWithEndUserMessage(string message, HttpStatusCode statusCode, string endUserMessage)
-            : base(message, statusCode)
-        {
-            EndUserMessage = endUserMessage;
-        }
+            : base(message, statusCode) => EndUserMessage = endUserMessage;
     }
 
     public class InsufficientDiskSpaceException : Exception
@@ -103,7 +80,7 @@ namespace braratroNet.Common.Exceptions
         public long AvailableBytes { get; }
 
         public InsufficientDiskSpaceException(long requiredBytes, long availableBytes)
-            : base($"Not enough disk space: {requiredBytes} bytes required, {availableBytes} available.")
+            : base($"Not enough disk space: {requiredBytes} bytes needed, {availableBytes} free.")
         {
             RequiredBytes = requiredBytes;
             AvailableBytes = availableBytes;
@@ -122,10 +99,7 @@ namespace braratroNet.Common.Domain.DAL
     {
         private readonly ISessionFactory sessionFactory;
 
-        public SessionManager(ISessionFactory sessionFactory)
-        {
-            this.sessionFactory = sessionFactory;
-        }
+        public SessionManager(ISessionFactory sessionFactory) => this.sessionFactory = sessionFactory;
 
         public T CallTransacted<T>(Func<ISession, T> func)
         {

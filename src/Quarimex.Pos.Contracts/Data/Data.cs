@@ -23,33 +23,7 @@ namespace Quarimex.Pos.Contracts.Data
         public ClientProtocolVersion ClientProtocol { get; set; }
     }
 
-    public class PingResult
-    {
-        public bool IsOffline { get; }
-        public DateTime? LastExchangeDate { get; }
-        public bool IsOfflineNotSupported { get; }
-        public TimeSpan? NoExchangePeriod { get; }
-        public bool IsProblemProcessingRequest { get; }
-        public bool IsRabbitMqAvailable { get; }
-        public bool IsLastVersion { get; }
-        public bool IsPosSettingsAbsent { get; }
-        public string LastErrorExchangeMessage { get; }
-        public bool IsStandaloneMode { get; }
-
-        public PingResult(bool isOffline, DateTime? lastExchangeDate, bool isOfflineNotSupported, TimeSpan? noExchangePeriod,
-            bool isProblemProcessingRequest, bool isRabbitMqAvailable, bool isLastVersion, bool isPosSettingsAbsent,
-            string lastErrorExchangeMessage, bool isStandaloneMode)
-        {
-            IsOffline = isOffline;
-            LastExchangeDate = lastExchangeDate;
-            IsOfflineNotSupported = isOfflineNotSupported;
-            NoExchangePeriod = noExchangePeriod;
-            IsProblemProcessingRequest = isProblemProcessingRequest;
-            IsRabbitMqAvailable = isRabbitMqAvailable;
-            IsLastVersion = isLastVersion;
-            IsPosSettingsAbsent = isPosSettingsAbsent;
-            LastErrorExchangeMessage = lastErrorExchangeMessage;
-            IsStandaloneMode = isStandaloneMode;
-        }
-    }
+    public record PingResult(bool IsOffline, DateTime? LastExchangeDate, bool IsOfflineNotSupported, TimeSpan? NoExchangePeriod,
+        bool IsProblemProcessingRequest, bool IsRabbitMqAvailable, bool IsLastVersion, bool IsPosSettingsAbsent,
+        string LastErrorExchangeMessage, bool IsStandaloneMode);
 }

@@ -13,7 +13,6 @@ namespace midaRex.Pos.Synchronization.Clients
     {
         private readonly MainServer mainServer;
         private readonly IPosSettingsService posSettingsService;
-        private readonly object syncObject = new object();
         private MainServerConnection client;
 
         public SyncClientContainer(MainServer mainServer, IPosSettingsService posSettingsService)
@@ -22,26 +21,14 @@ namespace midaRex.Pos.Synchronization.Clients
             this.posSettingsService = posSettingsService;
         }
 
-        public MainServerConnection GetClient()
-        {
-            lock (syncObject)
-            {
-                return client ??= mainServer.Connect(posSettingsService.Current?.MainServerHost);
-            }
-        }
+        public MainServerConnection GetClient() => client ??= mainServer.Connect(posSettingsService.Current?.MainServerHost);
 
-        public void OnPosSettingsUpdated()
-        {
-            DisposeClient();
-        }
+        public void OnPosSettingsUpdated() => DisposeClient();
 
         public void DisposeClient()
         {
-            lock (syncObject)
-            {
-                client?.Dispose();
-                client = null;
-            }
+            client?.Dispose();
+            client = null;
         }
     }
 }

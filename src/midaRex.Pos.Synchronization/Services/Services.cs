@@ -54,7 +54,7 @@ namespace midaRex.Pos.Synchronization.Services
                     .SetParameter("date", exchangeDate)
                     .ExecuteUpdate());
                 posServerState.SyncExchangeInfo.LastErrorExchangeMessage = null;
-                Log.Info($"Synchronized with main server {settings.MainServerHost} for {settings.Login}.");
+                Log.Info($"Synchronized with {settings.MainServerHost}.");
             }
             catch (Exception ex)
             {
@@ -84,19 +84,12 @@ namespace midaRex.Pos.Synchronization.Services
         {
             foreach (string command in syncClientContainer.GetClient().TakeCommands())
             {
-                Log.Info($"Server command '{command}' received.");
-                switch (command.Trim())
-                {
-                    case "Synchronize":
-                        synchronizeService.Synchronize(false);
-                        break;
-                    case "CleanOrders":
-                        posSettingsService.CleanOrders();
-                        break;
-                    default:
-                        Log.Warn($"Unknown server command '{command}' skipped.");
-                        break;
-                }
+                if (command == "Synchronize")
+                    synchronizeService.Synchronize(false);
+                else if (command == "CleanOrders")
+                    posSettingsService.CleanOrders();
+                else
+                    Log.Warn($"Unknown server command '{command}' skipped.");
             }
         }
     }
