@@ -101,18 +101,11 @@ namespace Quarimex.Pos.Contracts
             this.posServerState = posServerState;
         }
 
-        public static DateTime? GetLastExchangeDate(ISession session)
-        {
-            return session.CreateSQLQuery("SELECT LastExchangeDate FROM SyncInfo")
-                .AddScalar("LastExchangeDate", NHibernateUtil.DateTime)
-                .UniqueResult<DateTime?>();
-        }
+        public static DateTime? GetLastExchangeDate(ISession session) => session.CreateSQLQuery("SELECT LastExchangeDate FROM SyncInfo")
+            .AddScalar("LastExchangeDate", NHibernateUtil.DateTime).UniqueResult<DateTime?>();
 
-        public OfflineStatus GetOfflineStatus(ISession session)
-        {
-            return new OfflineStatus(GetLastExchangeDate(session), posServerState.SyncExchangeInfo.LastErrorExchangeMessage != null,
-                posSettingsService.Current == null);
-        }
+        public OfflineStatus GetOfflineStatus(ISession session) => new OfflineStatus(GetLastExchangeDate(session),
+            posServerState.SyncExchangeInfo.LastErrorExchangeMessage != null, posSettingsService.Current == null);
     }
 
     public class VendorSpecificFactory : IVendorSpecificFactory
