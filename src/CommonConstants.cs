@@ -14,9 +14,9 @@ namespace midaRex.Pos.Common
 
     public static class Resources
     {
-        public const string DatabaseResetCooldown = "Reset failed. Retry after {0} (in {1} min {2} s).";
+        public const string DatabaseResetCooldown = "Database reset failed. Retry after {0} (in {1} min {2} s).";
         public const string DatabaseResetManualInterventionRequired = "Database backup failed {0} times. Call support.";
-        public const string InsufficientDiskSpaceForBackup = "Disk space for backup: {0} needed, {1} free.";
+        public const string InsufficientDiskSpaceForBackup = "Not enough disk space for backup: {0} needed, {1} free.";
         public const string PosClientProtocolVersionCantBeLower = "POS protocol version can't be lower than the terminal's.";
     }
 }

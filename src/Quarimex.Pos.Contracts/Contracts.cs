@@ -123,12 +123,9 @@ namespace Quarimex.Pos.Contracts
 
         public SqliteDbInitializer(ISessionManager sessionManager) => this.sessionManager = sessionManager;
 
-        public void Initialize()
-        {
-            sessionManager.CallTransacted(session => session.CreateSQLQuery(
-                "CREATE TABLE IF NOT EXISTS Orders(Id INTEGER PRIMARY KEY, Total NUMERIC);" +
-                "CREATE TABLE IF NOT EXISTS SyncInfo(Login TEXT, MainServerHost TEXT, LastExchangeDate TEXT);").ExecuteUpdate());
-        }
+        public void Initialize() => sessionManager.CallTransacted(session => session.CreateSQLQuery(
+            "CREATE TABLE IF NOT EXISTS Orders(Id INTEGER PRIMARY KEY, Total NUMERIC);" +
+            "CREATE TABLE IF NOT EXISTS SyncInfo(Login TEXT, MainServerHost TEXT, LastExchangeDate TEXT);").ExecuteUpdate());
     }
 
     // NHibernate driver for Microsoft.Data.Sqlite

@@ -26,10 +26,8 @@ namespace braratroNet.Common
 
     public static class PasswordHelper
     {
-        public static string GetPasswordHash(string password)
-        {
-            return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
-        }
+        public static string GetPasswordHash(string password) =>
+            Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
     }
 
     public static class TaskFactoryExtensions
