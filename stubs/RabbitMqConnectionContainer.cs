@@ -7,6 +7,6 @@ namespace RabbitMqClient
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(RabbitMqConnectionContainer));
 
-        public void ResetConnection() => Log.Info("MQ connection dropped; it will be made again with the new MQ settings.");
+        public void ResetConnection() => Log.Info("MQ connection dropped; it reconnects with the new settings.");
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the maker's shared library braratroNet.Common: only the members this program calls.
 using System;
-using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -17,11 +16,7 @@ namespace braratroNet.Common
 
     public static class SizeHelper
     {
-        public static string FormatBytes(long bytes)
-        {
-            int unit = bytes < 1024 ? 0 : Math.Min(4, (int)Math.Log(bytes, 1024));
-            return (bytes / Math.Pow(1024, unit)).ToString("0.#", CultureInfo.InvariantCulture) + " " + "B KB MB GB TB".Split(' ')[unit];
-        }
+        public static string FormatBytes(long bytes) => $"{bytes / 1048576.0:0.##} MB";
     }
 
     public static class PasswordHelper

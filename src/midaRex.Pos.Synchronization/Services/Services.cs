@@ -40,10 +40,7 @@ namespace midaRex.Pos.Synchronization.Services
         {
             QuarimexPosSettings settings = posSettingsService.Current;
             if (settings == null)
-            {
-                Log.Warn("No POS settings saved, nothing to synchronize.");
                 return;
-            }
             try
             {
                 DateTime exchangeDate = syncClientContainer.GetClient().Exchange();
@@ -54,7 +51,6 @@ namespace midaRex.Pos.Synchronization.Services
                     .SetParameter("date", exchangeDate)
                     .ExecuteUpdate());
                 posServerState.SyncExchangeInfo.LastErrorExchangeMessage = null;
-                Log.Info($"Synchronized with {settings.MainServerHost}.");
             }
             catch (Exception ex)
             {
