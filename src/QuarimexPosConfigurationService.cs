@@ -188,16 +188,18 @@ namespace midaRex.Pos.Common.Services
                                         databaseCleaner.CleanDb(vendorSpecificFactory.GetDbInitializer(), DatabaseBackupMode.RecreateWithoutBackup);
                                         lastResetFailedAt = null;
                                         consecutiveBackupFailures = 0;
-                                        return;
                                     }
-
-                                    string msgOperator = string.Format(Resources.DatabaseResetManualInterventionRequired, consecutiveBackupFailures);
-                                    throw new ApiExceptionWithEndUserMessage(
-                                            $"Database backup failed {consecutiveBackupFailures} times in a row. Manual intervention is required. " +
-                                            $"Backup folder: {CommonConstants.GetAppDataLocation("midaRex")}.",
-                                            HttpStatusCode.Conflict, msgOperator);
+                                    else
+                                    {
+                                        string msgOperator = string.Format(Resources.DatabaseResetManualInterventionRequired, consecutiveBackupFailures);
+                                        throw new ApiExceptionWithEndUserMessage(
+                                                $"Database backup failed {consecutiveBackupFailures} times in a row. Manual intervention is required. " +
+                                                $"Backup folder: {CommonConstants.GetAppDataLocation("midaRex")}.",
+                                                HttpStatusCode.Conflict, msgOperator);
+                                    }
                                 }
-                                throw;
+                                else
+                                    throw;
                             }
                             syncClientContainer.DisposeClient();
                             SyncService.Synchronize(false);
@@ -282,7 +284,8 @@ namespace midaRex.Pos.Common.Services
                 }
                 catch (Exception ex)
                 {
-                    lastResetFailedAt = DateTime.Now;
+                    lock (databaseCleaner.SharedCleanDbLock)
+                        lastResetFailedAt = DateTime.Now;
                     Log.Error($"Force reset database failed {TerminalIdForLog}.", ex);
                 }
             });

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
@@ -38,6 +39,9 @@ namespace Pos.Tests
             container.Resolve<ISessionManager>().CallTransacted(session => Convert.ToInt64(session.CreateSQLQuery(sql).UniqueResult()));
 
         private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 10000));
+
+        private static void SetStatic(string name, object value) =>
+            typeof(QuarimexPosConfigurationService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 
         [Fact]
         public void LoginCheck()
@@ -79,6 +83,11 @@ namespace Pos.Tests
             File.WriteAllText("Backup", "");
             Assert.Throws<FaultException<Exception>>(() => service.UpdateSettings(Till("Till3")));
             Assert.Throws<ApiExceptionWithEndUserMessage>(() => service.UpdateSettings(Till("Till3")));
+
+            SetStatic("consecutiveBackupFailures", 3);
+            SetStatic("lastResetFailedAt", null);
+            service.UpdateSettings(Till("Till3"));
+            Assert.Equal(1, Sql("SELECT COUNT(*) FROM SyncInfo"));
         }
 
         [Fact]
