@@ -225,7 +225,7 @@ namespace midaRex.Pos.Common.Services
                 Log.Error("Update POS settings failed: not enough disk space for backup.", ex);
                 string msgForFront = string.Format(Resources.InsufficientDiskSpaceForBackup,
                     SizeHelper.FormatBytes(ex.RequiredBytes), SizeHelper.FormatBytes(ex.AvailableBytes));
-                throw new ApiExceptionWithEndUserMessage(ex.Message, (HttpStatusCode)507, msgForFront);
+                throw new ApiExceptionWithEndUserMessage(ex.Message, HttpStatusCode.InsufficientStorage, msgForFront);
             }
             catch (Exception ex)
             {
@@ -316,7 +316,7 @@ namespace midaRex.Pos.Common.Services
 
         private static void CheckClientProtocol(QuarimexPosSettings settings)
         {
-            if ((int)settings.ClientProtocol > (int)CommonConstants.CurrentClientProtocol)
+            if (settings.ClientProtocol > CommonConstants.CurrentClientProtocol)
             {
                 Log.Warn($"Client protocol version on terminal ({(int)settings.ClientProtocol}) is higher then on POS ({(int)CommonConstants.CurrentClientProtocol}).");
 
