@@ -140,8 +140,7 @@ namespace midaRex.Pos.Common.Services
                         }
                         else
                         { 
-                            string msg = "Login or hostname was changed (new hostname: " + settings.MainServerHost + ", new login: " + settings.Login + $"). Recreating database requested from Front.";
-                            Log.Warn(msg);
+                            Log.Warn("Login or hostname was changed (new hostname: " + settings.MainServerHost + ", new login: " + settings.Login + "). Recreating database requested from Front.");
 
                             if (lastResetFailedAt.HasValue)
                             {
